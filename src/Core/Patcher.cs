@@ -41,7 +41,7 @@ namespace VelbeTo.Core
             return client;
         }
 
-        private static readonly HttpClient Http = CreateHttp();
+        internal static readonly HttpClient Http = CreateHttp();
 
         public async Task<PatchResult> RunAsync()
         {
