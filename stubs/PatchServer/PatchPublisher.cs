@@ -1,5 +1,5 @@
 // Stand-in for the game's patch server (which can't be had): lays out a folder the way that server
-// does, for PatchServer to serve. config.xml and news.xml at the top, and in patch/1/ the crclist
+// does, for PatchServer to serve: config.xml at the top (news.xml, beside it, is the caller's), and in patch/1/ the crclist
 // (one line a file: CRC-32 in hex, size, file time high and low, path) and each file as <path>.lz,
 // packed by liblzo2's lzo1x_1_compress (Debian's liblzo2-2).
 using System;
