@@ -14,7 +14,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 
 using VelbeTo.Core;
-using ImageSource = System.Windows.Media.ImageSource;
 
 namespace VelbeTo
 {
