@@ -55,8 +55,7 @@ namespace VelbeTo
         /// </summary>
         private static string Link(string key, string fallback)
         {
-            string value;
-            return News.Links.TryGetValue(key, out value) ? value : fallback;
+            return News.Links.TryGetValue(key, out string value) ? value : fallback;
         }
 
         /// <summary>Üst çubuktaki bağlantı düğmelerinden bağlantısı boş olanları gizler.</summary>
@@ -460,8 +459,8 @@ namespace VelbeTo
 
             // The old refresh rate is kept if the new resolution offers it. Otherwise
             // SelectFrequency falls back to the first entry.
-            int previous = FrequencyCombo.SelectedItem is GameSettings.FrequencyOption
-                ? ((GameSettings.FrequencyOption)FrequencyCombo.SelectedItem).Hz : 0;
+            int previous = FrequencyCombo.SelectedItem is GameSettings.FrequencyOption selected
+                ? selected.Hz : 0;
             var freqs = new List<GameSettings.FrequencyOption>();
             foreach (int hz in resolution.Frequencies)
                 freqs.Add(new GameSettings.FrequencyOption { Hz = hz });
